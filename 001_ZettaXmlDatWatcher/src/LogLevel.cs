@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+
+namespace ZettaXmlDatWatcher
+{
+    /// <summary>
+    /// Severity of a log message.
+    /// </summary>
+    internal enum LogLevel
+    {
+        Info,
+        Success,
+        Warning,
+        Error
+    }
+}
