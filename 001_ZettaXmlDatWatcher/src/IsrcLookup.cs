@@ -51,10 +51,15 @@ namespace ZettaXmlDatWatcher
         private readonly Action<string> _log;
         private readonly object _mbLock = new object();
         private DateTime _lastMbRequest = DateTime.MinValue;
+        private readonly string _deezerUrl;
+        private readonly string _musicBrainzUrl;
 
         public IsrcLookup(Action<string> log)
         {
             _log = log ?? (s => { });
+            // Base addresses of the two services; the variables point them at another server.
+            _deezerUrl = Environment.GetEnvironmentVariable("DEEZER_API_URL") ?? "https://api.deezer.com";
+            _musicBrainzUrl = Environment.GetEnvironmentVariable("MUSICBRAINZ_API_URL") ?? "https://musicbrainz.org";
             _http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
             _http.DefaultRequestHeaders.UserAgent.ParseAdd("ZettaXmlDatWatcher/2.0 (contact@radio.example)");
         }
@@ -127,7 +132,7 @@ namespace ZettaXmlDatWatcher
             foreach (string q in queries)
             {
                 Dictionary<string, object> data = GetJson(
-                    "https://api.deezer.com/search?limit=40&q=" + Uri.EscapeDataString(q));
+                    _deezerUrl + "/search?limit=40&q=" + Uri.EscapeDataString(q));
                 object[] items = Arr(data, "data");
 
                 Candidate c = PickBest(items, artist, title, duration,
@@ -157,7 +162,7 @@ namespace ZettaXmlDatWatcher
             {
                 string trackId = Str(best.Item, "id");
                 if (string.IsNullOrEmpty(trackId)) return null;
-                Dictionary<string, object> full = GetJson("https://api.deezer.com/track/" + Uri.EscapeDataString(trackId));
+                Dictionary<string, object> full = GetJson(_deezerUrl + "/track/" + Uri.EscapeDataString(trackId));
                 isrc = Isrc.Normalize(Str(full, "isrc"));
             }
             if (isrc == null) return null;
@@ -184,7 +189,7 @@ namespace ZettaXmlDatWatcher
                 if (wait > 0) Thread.Sleep(wait); // be polite : 1 request/second
                 try
                 {
-                    data = GetJson("https://musicbrainz.org/ws/2/recording/?fmt=json&limit=50&query=" + Uri.EscapeDataString(q));
+                    data = GetJson(_musicBrainzUrl + "/ws/2/recording/?fmt=json&limit=50&query=" + Uri.EscapeDataString(q));
                 }
                 finally
                 {
