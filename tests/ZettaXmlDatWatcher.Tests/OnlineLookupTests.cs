@@ -46,10 +46,14 @@ namespace ZettaXmlDatWatcher.Tests
                     Assert.Equal("FRX202600004", Lookup(dir, "musicbrainz", 239, "Marie Laval", "le quai", true));
                     Assert.Equal("FRX202600001", Lookup(dir, "version", 214, "Les Rivieres", "Nuit Claire", true));
                     Assert.Null(Lookup(dir, "absent", 200, "Nobody", "Nothing", true));
-                    Assert.Contains(requests, r => r.StartsWith("GET /ws/2/recording/", StringComparison.Ordinal));
-
+                    // The reader thread may still be taking the last request lines.
+                    Thread.Sleep(300);
                     int before;
-                    lock (requests) { before = requests.Count; }
+                    lock (requests)
+                    {
+                        Assert.Contains(requests, r => r.StartsWith("GET /ws/2/recording/", StringComparison.Ordinal));
+                        before = requests.Count;
+                    }
                     Assert.Null(Lookup(dir, "off", 182, "Marie Laval", "Le Quai", false));
                     Thread.Sleep(300);
                     lock (requests) { Assert.Equal(before, requests.Count); }
