@@ -54,7 +54,7 @@ namespace ZettaXmlDatWatcher
                 g.DrawRectangle(pen, rect);
             }
 
-            StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             using (Font title = new Font("Segoe UI", 11f, FontStyle.Bold))
             using (Font hint = new Font("Segoe UI", 8.5f))
             using (SolidBrush titleBrush = new SolidBrush(Color.White))

@@ -157,7 +157,8 @@ namespace ZettaXmlDatWatcher
         /// <summary>An XMLDAT already exists with the same name: only add the ISRC if it's missing.</summary>
         private void CompleteExistingXmlDat(string audioPath, string xmlPath)
         {
-            XElement root = XDocument.Load(xmlPath).Root;
+            XDocument doc = XDocument.Load(xmlPath);
+            XElement root = doc.Root;
             // A present but invalid ISRC normalizes to null, so it is handled like a missing one
             // and may be replaced.
             string existingIsrc = Isrc.Normalize(GetValue(root, "ISRC"));
@@ -181,8 +182,14 @@ namespace ZettaXmlDatWatcher
             }
 
             // Edited as text instead of through XDocument so the rest of the file keeps its exact
-            // layout, order and encoding.
-            string raw = File.ReadAllText(xmlPath);
+            // layout, order and encoding: the one its declaration names, else UTF-8 without BOM.
+            Encoding encoding = new UTF8Encoding(false);
+            if (doc.Declaration != null && !string.IsNullOrEmpty(doc.Declaration.Encoding) &&
+                Encoding.GetEncoding(doc.Declaration.Encoding).CodePage != encoding.CodePage)
+            {
+                encoding = Encoding.GetEncoding(doc.Declaration.Encoding);
+            }
+            string raw = File.ReadAllText(xmlPath, encoding);
             string newTag = "<ISRC>" + isrc + "</ISRC>";
             Regex selfClosingOrEmpty = new Regex(@"<ISRC\s*/>|<ISRC\s*>\s*</ISRC\s*>");
             if (selfClosingOrEmpty.IsMatch(raw))
@@ -202,7 +209,7 @@ namespace ZettaXmlDatWatcher
                 raw = raw.Substring(0, pos) + " " + newTag + Environment.NewLine + raw.Substring(pos);
             }
 
-            File.WriteAllText(xmlPath, raw, new UTF8Encoding(false)); // UTF-8 without BOM
+            File.WriteAllText(xmlPath, raw, encoding);
             _log("ISRC ajoute au XMLDAT existant : " + xmlPath, LogLevel.Success);
         }
 
@@ -264,7 +271,16 @@ namespace ZettaXmlDatWatcher
         {
             // Element names are matched case-insensitively by GetValue, so "Title" and "title"
             // both count.
-            XElement root = XDocument.Load(xmlPath).Root;
+            XElement root;
+            try
+            {
+                root = XDocument.Load(xmlPath).Root;
+            }
+            catch (System.Xml.XmlException)
+            {
+                // A malformed companion gives nothing and is then overwritten like any other.
+                return new MediaMetadata();
+            }
             if (root == null)
             {
                 return new MediaMetadata();

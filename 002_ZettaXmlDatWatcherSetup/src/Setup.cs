@@ -37,7 +37,7 @@ internal static class Setup
     private static string StartMenuShortcut => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.Programs), $"{AppName}.lnk");
 
-    private static string SelfPath => Assembly.GetExecutingAssembly().Location;
+    internal static string SelfPath => Assembly.GetExecutingAssembly().Location;
 
     public static bool IsInstalled => File.Exists(InstalledExe);
 
@@ -116,6 +116,10 @@ internal static class Setup
                 MessageBox.Show($"L'operation a echoue :\n\n{ex.Message}", AppName,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            if (HasArg(args, "/uninstall-run"))
+            {
+                DeleteSelfLater();
+            }
 
             // Exit code 1 means failure, 2 means the user declined the uninstall, and 0 means
             // success.
@@ -134,6 +138,10 @@ internal static class Setup
 
             if (answer != DialogResult.Yes)
             {
+                if (selfIsTempCopy)
+                {
+                    DeleteSelfLater();
+                }
                 // The distinct code 2 lets a caller tell a user cancel apart from a failure.
                 return 2;
             }
@@ -375,7 +383,7 @@ internal static class Setup
         }
     }
 
-    private static bool IsInside(string path, string directory)
+    internal static bool IsInside(string path, string directory)
     {
         var fullPath = Path.GetFullPath(path);
         // The trailing backslash keeps a sibling such as "...\ZettaXmlDatWatcher2\x.exe" from
@@ -532,6 +540,15 @@ internal class SetupForm : Form
 
     private void OnUninstall(object? sender, EventArgs e)
     {
+        // Run from the install folder (the installed Uninstall.exe), this process would lock it:
+        // the uninstall is handed to "/uninstall", which asks and runs from a temp copy.
+        if (Setup.IsInside(Setup.SelfPath, Setup.InstallDir))
+        {
+            Process.Start(new ProcessStartInfo(Setup.SelfPath, "/uninstall") { UseShellExecute = false });
+            Close();
+            return;
+        }
+
         var answer = MessageBox.Show(this,
             "Desinstaller ZettaXmlDatWatcher de cet ordinateur ?\n\nLes reglages du logiciel seront aussi supprimes. Les fichiers audio et XML deja generes ne sont pas touches.",
             Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question);

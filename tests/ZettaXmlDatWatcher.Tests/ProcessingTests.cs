@@ -96,11 +96,15 @@ namespace ZettaXmlDatWatcher.Tests
             string xml = Path.ChangeExtension(wav, ".xml");
             File.WriteAllText(xml, "<track><performer>Les Rivieres</performer><title>Nuit &amp; Jour</title>" +
                 "<album>Rives</album><isrc>GB-ABC-26-99999</isrc></track>");
+            string broken = TestFiles.WriteWav(dir, "Marie Laval - Le Quai.wav", 2);
+            File.WriteAllText(Path.ChangeExtension(broken, ".xml"), "<track><title>Nuit");
 
             using (FileProcessor p = Processor())
             {
                 p.Process(wav, true);
+                p.Process(broken, true);
             }
+            Assert.Equal("Le Quai", (string)Xml(Path.ChangeExtension(broken, ".xml")).Element("Title"));
 
             XElement root = Xml(xml);
             Assert.Equal("XMLDAT", root.Name.LocalName);
@@ -173,12 +177,14 @@ namespace ZettaXmlDatWatcher.Tests
                 { "empty", "<XMLDAT>\n <Title>Le Quai</Title>\n <ISRC/>\n <Artist>Marie Laval</Artist>\n</XMLDAT>" },
                 { "absent", "<XMLDAT>\n <Title>Le Quai</Title>\n</XMLDAT>" },
                 { "watched", "<XMLDAT>\n <Title>Le Quai</Title>\n</XMLDAT>" },
-                { "known", "<XMLDAT>\n <Title>Le Quai</Title>\n <ISRC>GBABC2600001</ISRC>\n</XMLDAT>" }
+                { "known", "<XMLDAT>\n <Title>Le Quai</Title>\n <ISRC>GBABC2600001</ISRC>\n</XMLDAT>" },
+                { "latin", "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>\n<XMLDAT>\n <Artist>H\u00e9l\u00e8ne</Artist>\n <ISRC/>\n</XMLDAT>" }
             };
+            Encoding latin1 = Encoding.GetEncoding("ISO-8859-1");
             foreach (KeyValuePair<string, string> kv in before)
             {
                 TestFiles.WriteWav(dir, kv.Key + ".wav", 2, tags);
-                File.WriteAllText(Path.Combine(dir, kv.Key + ".xml"), kv.Value);
+                File.WriteAllText(Path.Combine(dir, kv.Key + ".xml"), kv.Value, latin1);
             }
 
             using (FileProcessor p = Processor())
@@ -189,11 +195,12 @@ namespace ZettaXmlDatWatcher.Tests
                 }
             }
 
-            Func<string, string> after = n => File.ReadAllText(Path.Combine(dir, n + ".xml"));
+            Func<string, string> after = n => File.ReadAllText(Path.Combine(dir, n + ".xml"), latin1);
             Assert.Equal(before["empty"].Replace("<ISRC/>", "<ISRC>FRX202600003</ISRC>"), after("empty"));
             Assert.Equal("<XMLDAT>\n <Title>Le Quai</Title>\n <ISRC>FRX202600003</ISRC>" + Environment.NewLine + "</XMLDAT>", after("absent"));
             Assert.Equal(before["watched"], after("watched"));
             Assert.Equal(before["known"], after("known"));
+            Assert.Equal(before["latin"].Replace("<ISRC/>", "<ISRC>FRX202600003</ISRC>"), after("latin"));
         }
     }
 }
