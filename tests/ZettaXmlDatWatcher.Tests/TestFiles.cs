@@ -24,7 +24,7 @@ namespace ZettaXmlDatWatcher.Tests
         public static string RepoPath(string relative)
         {
             DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "001_ZettaXmlDatWatcher")))
+            while (!Directory.Exists(Path.Combine(dir.FullName, "ZettaXmlDatWatcher")))
             {
                 dir = dir.Parent;
             }
@@ -33,7 +33,7 @@ namespace ZettaXmlDatWatcher.Tests
 
         public static string AppExe
         {
-            get { return RepoPath("001_ZettaXmlDatWatcher/bin/Debug/net48/ZettaXmlDatWatcher.exe"); }
+            get { return RepoPath("ZettaXmlDatWatcher/bin/Debug/net48/ZettaXmlDatWatcher.exe"); }
         }
 
         public static Process Start(string exe, params string[] args)
