@@ -41,8 +41,7 @@ namespace ZettaXmlDatWatcher
             public void SetIsrc(string rawValue, string source)
             {
                 // Only a value that is the code alone is accepted, so "ISRC: fr-z03-14-00212"
-                // becomes "FRZ0314-00212" without separators, that is "FRZ031400212". Free text
-                // containing a code is rejected.
+                // becomes "FRZ031400212". Free text containing a code is rejected.
                 string code = Isrc.Normalize(rawValue);
                 if (code != null)
                     Set("ISRC", code, source);

@@ -157,7 +157,6 @@ namespace ZettaXmlDatWatcher
 
             // Search results rarely carry the ISRC: fetch the full track record
             string isrc = Isrc.Normalize(Str(best.Item, "isrc"));
-            // Some search results lack the ISRC, so a second request fetches the full track.
             if (isrc == null)
             {
                 string trackId = Str(best.Item, "id");

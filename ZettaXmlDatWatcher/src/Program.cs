@@ -31,7 +31,7 @@ namespace ZettaXmlDatWatcher
         }
 
         /// <summary>
-        /// Headless mode: ZettaXmlDatWatcher2.exe --process [--isrc] [--tags] [--log=path] "file.wav" ...
+        /// Headless mode: ZettaXmlDatWatcher.exe --process [--log=path] [--LookupISRC=false] "file.wav" ...
         /// </summary>
         private static int RunHeadless(string[] args)
         {
