@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -69,7 +70,7 @@ namespace ZettaXmlDatWatcher
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            LogInfo("=== ZettaXmlDatWatcher v2 ===");
+            LogInfo("=== " + Program.AppTitle + " ===");
             LogInfo("\u00a9 2026 Jean Dupont, assist\u00e9 de Claude");
             LogConfig();
             LogInfo("Glissez-deposez des fichiers audio dans la fenetre pour un traitement manuel.");
@@ -94,7 +95,7 @@ namespace ZettaXmlDatWatcher
 
         private void InitializeUI()
         {
-            Text = "ZettaXmlDatWatcher v2";
+            Text = Program.AppTitle;
             Size = new Size(820, 540);
             MinimumSize = new Size(520, 320);
             StartPosition = FormStartPosition.CenterScreen;
@@ -288,7 +289,7 @@ namespace ZettaXmlDatWatcher
                 dialog.Title = "Fichiers audio a traiter";
                 dialog.Multiselect = true;
                 dialog.Filter = "Fichiers audio|" +
-                                string.Join(";", System.Linq.Enumerable.Select(FileProcessor.AudioExtensions, x => "*" + x)) +
+                                string.Join(";", FileProcessor.AudioExtensions.Select(x => "*" + x)) +
                                 "|Tous les fichiers|*.*";
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {

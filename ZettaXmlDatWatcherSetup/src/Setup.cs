@@ -410,7 +410,7 @@ internal class SetupForm : Form
     {
         var installed = Setup.IsInstalled;
 
-        Text = $"Installation de ZettaXmlDatWatcher";
+        Text = "Installation de ZettaXmlDatWatcher";
         Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
